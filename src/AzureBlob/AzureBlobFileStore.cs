@@ -287,7 +287,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
         RefuseUnlessAllowed(policy, fileName, totalBytes);
 
         // Overwrite replaces the blob of that name in place.
-        if (policy.SameName == SameNameRule.Overwrite)
+        if (policy.SameName == SameNameRule.Replace)
         {
             return await UploadTo(
                 RelativePath.Join(folder, fileName),
