@@ -21,12 +21,6 @@ public sealed class AzureStoreTests : IAsyncLifetime
 
     private readonly BlobContainerClient _container = new(ConnectionString, "files-" + Guid.NewGuid().ToString("N"));
 
-    private static readonly IFilePolicySource Policies = new FilePolicyByOwnerKind(new Dictionary<string, FilePolicy>
-    {
-        ["replace"] = new() { SameName = SameNameRule.Replace },
-        ["small"] = new() { MaxBytes = 100, AllowedExtensions = [".txt"] },
-    });
-
     public Task InitializeAsync() => _container.CreateAsync();
 
     public Task DisposeAsync() => _container.DeleteIfExistsAsync();
@@ -40,7 +34,7 @@ public sealed class AzureStoreTests : IAsyncLifetime
                 ContainerName = containerName ?? _container.Name,
                 KeyPrefix = "files",
                 IsPublicContainer = isPublic,
-            }, Policies)
+            }, TestPolicies.ByOwnerKind)
             .BuildServiceProvider();
 
     private IFileQueries Queries => Provider().GetRequiredService<IFileQueries>();

@@ -38,18 +38,12 @@ public sealed class LocalStoreTests : IDisposable
         public string? ToURL(string relativePath) => "https://files.example/" + relativePath;
     }
 
-    private static readonly IFilePolicySource Policies = new FilePolicyByOwnerKind(new Dictionary<string, FilePolicy>
-    {
-        ["replace"] = new() { SameName = SameNameRule.Replace },
-        ["small"] = new() { MaxBytes = 100, AllowedExtensions = [".txt"] },
-    });
-
     private ServiceProvider Provider(IFileRootLocation? location = null)
     {
         var services = new ServiceCollection()
             .AddSingleton<IErrorLogger, TestLogger>()
             .AddSingleton<IFileURLResolver, UrlResolver>()
-            .AddLocalPathFiles(location ?? new MountedRoot(_root, new FileMount("shared", _shared)), Policies);
+            .AddLocalPathFiles(location ?? new MountedRoot(_root, new FileMount("shared", _shared)), TestPolicies.ByOwnerKind);
         _providers.Add(services.BuildServiceProvider());
         return _providers[^1];
     }
@@ -279,31 +273,4 @@ public sealed class LocalStoreTests : IDisposable
         for (int waited = 0; !condition() && waited < 10_000; waited += 100) await Task.Delay(100);
         Assert.True(condition());
     }
-}
-
-/// <summary>The caller's logger: keeps what the stores report.</summary>
-internal sealed class TestLogger : IErrorLogger
-{
-    public ConcurrentQueue<string> Entries { get; } = new();
-
-    public void AddWarningToErrorLog(string message, LogMetaData? metaData = null) => Entries.Enqueue(message);
-
-    public void AddToErrorLog(Exception exception, string message) => Entries.Enqueue(message + " " + exception.Message);
-}
-
-/// <summary>Keeps every report at once, where Progress&lt;T&gt; would post them later.</summary>
-internal sealed class Recorder<T> : IProgress<T>
-{
-    public List<T> Items { get; } = [];
-
-    public void Report(T value)
-    {
-        lock (Items) Items.Add(value);
-    }
-}
-
-/// <summary>An upload of unknown length, as a request body is.</summary>
-internal sealed class OneWayStream(byte[] content) : MemoryStream(content)
-{
-    public override bool CanSeek => false;
 }
