@@ -286,7 +286,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
 
         RefuseUnlessAllowed(policy, fileName, totalBytes);
 
-        // Overwrite replaces the blob of that name in place.
+        // Replace writes over the blob of that name in place.
         if (policy.SameName == SameNameRule.Replace)
         {
             return await UploadTo(
