@@ -357,7 +357,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
         var sourceEntry = await FindEntry(source, token)
             ?? throw new FileNotFoundException("The file to copy no longer exists.", source);
 
-        if (RelativePath.Parent(source).Equals(destination, StringComparison.OrdinalIgnoreCase))
+        if (RelativePath.Parent(source).Equals(destination, StringComparison.Ordinal))
         {
             throw new InvalidOperationException("That file is already in this folder.");
         }
