@@ -324,8 +324,8 @@ public sealed class LocalPathFileStore : IFileQueries, IFileCommands, IFileLocal
             if (info.LastWriteTime.Year is >= ZipDateMinimumYear and <= ZipDateMaximumYear)
                 entry.LastWriteTime = info.LastWriteTime;
 
-            // This handle shares only Read, unlike OpenRead, which also shares Delete.
-            await using var input  = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, CopyBufferBytes, useAsync: true);
+            // Like OpenRead, this handle shares Read and Delete, so zipping never blocks the store.
+            await using var input  = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, CopyBufferBytes, useAsync: true);
             // An archive in Create mode allows one open entry stream at a time. Both streams are
             // disposed at the end of each pass, before the next entry is created.
             await using var output = await entry.OpenAsync(token);
