@@ -305,8 +305,9 @@ public sealed class LocalPathChangeWatcher : IFileChangeSource, IDisposable
             watcher.Deleted += OnFileEvent;
             watcher.Renamed += OnRenamed;
             watcher.Error += OnError;
-            watcher.EnableRaisingEvents = true;
+            // Held by the slot before it is enabled, so DetachSlot releases it even when enabling throws.
             slot.Watcher = watcher;
+            watcher.EnableRaisingEvents = true;
 
             WatchParentForRemoval(slot);
         }
@@ -369,8 +370,9 @@ public sealed class LocalPathChangeWatcher : IFileChangeSource, IDisposable
             parent.Deleted += OnParentEntryGone;
             parent.Renamed += OnParentEntryRenamed;
             parent.Error += OnParentError;
-            parent.EnableRaisingEvents = true;
+            // Held by the slot before it is enabled, so DetachSlot releases it even when enabling throws.
             slot.ParentWatcher = parent;
+            parent.EnableRaisingEvents = true;
         }
         catch (Exception exception) when (
             exception is ArgumentException or IOException or UnauthorizedAccessException or PlatformNotSupportedException)
