@@ -333,7 +333,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
             }
         }
 
-        throw new IOException($"No free name for {fileName} in {folder} after {1000} attempts.");
+        throw new IOException($"No free name for {fileName} in {folder} after {FreeNameCandidates.Attempts} attempts.");
     }
 
     public async Task<FileEntry> CopyInto(
@@ -419,7 +419,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
         }
 
         throw new IOException(
-            $"No free name for {sourceEntry.Name} in {destination} after {1000} attempts."
+            $"No free name for {sourceEntry.Name} in {destination} after {FreeNameCandidates.Attempts} attempts."
         );
     }
 

@@ -420,7 +420,7 @@ public sealed class LocalPathFileStore : IFileQueries, IFileCommands, IFileLocal
 
         // Reached only when every candidate is taken or refused. The temp file is then removed by
         // Upload's finally.
-        throw new IOException($"No free name for {fileName} in {folder} after {1000} attempts.");
+        throw new IOException($"No free name for {fileName} in {folder} after {FreeNameCandidates.Attempts} attempts.");
     }
 
     private static string CopyUnderFreeName(string sourcePath, string root, string folder, string fileName)
@@ -441,7 +441,7 @@ public sealed class LocalPathFileStore : IFileQueries, IFileCommands, IFileLocal
             }
         }
 
-        throw new IOException($"No free name for {fileName} in {folder} after {1000} attempts.");
+        throw new IOException($"No free name for {fileName} in {folder} after {FreeNameCandidates.Attempts} attempts.");
     }
 
     /// <summary>

@@ -4,7 +4,7 @@ namespace TELTATRO.FilesContext.Core.Files;
 public static class FreeNameCandidates
 {
     /// <summary>How many names are tried before a store gives up, as its messages say.</summary>
-    private const int Attempts = 1000;
+    public const int Attempts = 1000;
 
     public static IEnumerable<string> For(string fileName)
     {
