@@ -602,13 +602,13 @@ public sealed class LocalPathChangeWatcher : IFileChangeSource, IDisposable
 
     private void Note(WatchSlot slot, string fullPath, int generation)
     {
-        if (VisibleKey(slot, fullPath) is not string absolutePath)
+        if (VisibleKey(slot, fullPath) is not string key)
         {
             return;
         }
 
         // The reported key is the folder that holds the entry, not the entry itself.
-        Schedule(RelativePath.Parent(absolutePath), generation);
+        Schedule(RelativePath.Parent(key), generation);
     }
 
     /// <remarks>
