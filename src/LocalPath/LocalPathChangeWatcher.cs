@@ -540,13 +540,13 @@ public sealed class LocalPathChangeWatcher : IFileChangeSource, IDisposable
             return;
         }
 
-        Note(slot!, e.FullPath, generation);
+        Note(slot, e.FullPath, generation);
 
         // A folder already gone again by now is reported as a change but neither reported itself
         // nor walked.
         if (e.ChangeType == WatcherChangeTypes.Created && Directory.Exists(e.FullPath))
         {
-            NoteNewFolder(slot!, e.FullPath, generation);
+            NoteNewFolder(slot, e.FullPath, generation);
         }
     }
 
@@ -558,8 +558,8 @@ public sealed class LocalPathChangeWatcher : IFileChangeSource, IDisposable
             return;
         }
 
-        Note(slot!, e.OldFullPath, generation);
-        Note(slot!, e.FullPath, generation);
+        Note(slot, e.OldFullPath, generation);
+        Note(slot, e.FullPath, generation);
     }
 
     private void OnError(object sender, ErrorEventArgs e)
