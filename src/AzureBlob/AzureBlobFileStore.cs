@@ -495,7 +495,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
 
         foreach (var (entryName, file) in files)
         {
-            var entry = archive.CreateEntry(entryName, System.IO.Compression.CompressionLevel.Fastest);
+            var entry = archive.CreateEntry(entryName, CompressionLevel.Fastest);
 
             if (file.DateModified.Year is >= ZipDateMinimumYear and <= ZipDateMaximumYear)
             {
@@ -549,7 +549,7 @@ public sealed class AzureBlobFileStore : IFileQueries, IFileCommands
 
         progress?.Report(new FileTransferProgress(fileName, 0, totalBytes));
 
-        Azure.Response<BlobContentInfo> uploaded;
+        Response<BlobContentInfo> uploaded;
 
         // Only a failure that comes with the size limit tripped becomes a refusal, using the
         // policy's reason for the bytes actually read. Any other failure propagates unchanged.

@@ -1,3 +1,4 @@
+using TELTATRO.Common.Logging;
 using TELTATRO.FilesContext.Core.Policies;
 using TELTATRO.FilesContext.Core.Stores;
 using TELTATRO.FilesContext.DataAccess.AzureBlob;
@@ -30,7 +31,7 @@ public static class FilesRegistration
         services.AddSingleton(provider => new LocalPathFileStore(
             provider.GetRequiredService<IFileRootLocation>(),
             provider.GetRequiredService<IFilePolicySource>(),
-            provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>(),
+            provider.GetRequiredService<IErrorLogger>(),
             provider.GetService<IFileURLResolver>()));
         services.AddSingleton<IFileQueries>(
             provider => provider.GetRequiredService<LocalPathFileStore>());
@@ -44,7 +45,7 @@ public static class FilesRegistration
         {
             var watcher = new LocalPathChangeWatcher(
                 provider.GetRequiredService<IFileRootLocation>(),
-                provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>(),
+                provider.GetRequiredService<IErrorLogger>(),
                 provider.GetService<TimeProvider>());
             watcher.Start();
             return watcher;
@@ -73,7 +74,7 @@ public static class FilesRegistration
         services.AddSingleton(provider => new AzureBlobFileStore(
             provider.GetRequiredService<AzureBlobFileStoreOptions>(),
             provider.GetRequiredService<IFilePolicySource>(),
-            provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>(),
+            provider.GetRequiredService<IErrorLogger>(),
             provider.GetService<TimeProvider>()));
         services.AddSingleton<IFileQueries>(
             provider => provider.GetRequiredService<AzureBlobFileStore>());
